@@ -1,8 +1,5 @@
 using System.IO;
-using System.Linq;
 using BoneLib.BoneMenu;
-using Il2CppTMPro;
-using UnityEngine;
 using Xunit;
 
 namespace LabLocalizer.Tests
@@ -13,11 +10,7 @@ namespace LabLocalizer.Tests
         [Fact]
         public void StartCreatesTheFoldersDefaultFilesMenuAndPatch()
         {
-            using TestGame game = new TestGame(folder =>
-            {
-                Directory.CreateDirectory(Path.Combine(folder, "UserData", "LabLocalizer", "Translations"));
-                File.WriteAllText(Path.Combine(folder, "UserData", "LabLocalizer", "Translations", "Menu.txt"), "Play => 开始\n");
-            });
+            using TestGame game = new TestGame(g => g.Write("UserData/LabLocalizer/Translations/Menu.txt", "Play => 开始\n"));
 
             Assert.True(Directory.Exists(game.ModPath("Font")));
             Assert.True(Directory.Exists(game.ModPath("FontBundles")));
@@ -28,9 +21,7 @@ namespace LabLocalizer.Tests
             Assert.True(Core.ReadOnlyMode);
             Assert.Contains(Page.Root.Elements, element => element.Name == "Lab Localizer");
 
-            TMP_Text text = new GameObject("Title").AddComponent<TMP_Text>();
-            text.text = "Play";
-            Assert.Equal("开始", text.text);
+            Assert.Contains("Canvas/Title = 开始 [", game.Run("text Canvas/Title = Play", "show"));
         }
     }
 }

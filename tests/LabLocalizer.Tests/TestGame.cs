@@ -3,10 +3,9 @@ using System.IO;
 using System.Reflection;
 using BoneLib;
 using BoneLib.BoneMenu;
+using GameHost;
 using HarmonyLib;
-using LabLocalizer;
 using MelonLoader;
-using MelonLoader.Utils;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -19,37 +18,46 @@ namespace LabLocalizer.Tests
     }
 
     /// <summary>
-    /// A game folder in a temporary directory, with the mod loaded into it as MelonLoader does.
+    /// A game folder in a temporary directory, started by examples/GameHost as MelonLoader starts
+    /// the mod in the game.
     /// </summary>
     public sealed class TestGame : IDisposable
     {
         private readonly string previousDirectory = Environment.CurrentDirectory;
         private readonly TextWriter previousOut = Console.Out;
         private readonly StringWriter output = new StringWriter();
+        private readonly TextWriter console;
 
-        public TestGame(Action<string> prepare = null)
+        public TestGame(Action<TestGame> prepare = null, bool android = false)
         {
             Folder = Directory.CreateTempSubdirectory("lablocalizer-").FullName;
             Environment.CurrentDirectory = Folder;
-            prepare?.Invoke(Folder);
+            prepare?.Invoke(this);
             foreach (Type type in new[] { typeof(Core), typeof(MelonCoroutines), typeof(UnityEngine.Object), typeof(SceneManager), typeof(Hooking) })
                 ResetStatics(type);
             Page.Root.RemoveAll();
-            Console.SetOut(TextWriter.Synchronized(output));
-
-            MelonEnvironment.UserDataDirectory = Path.Combine(Folder, "UserData");
-            MelonPreferences.Load();
-            Mod = new Core();
-            Mod.OnInitializeMelon();
+            console = TextWriter.Synchronized(output);
+            Console.SetOut(console);
+            Host = new Host(android);
         }
 
         public string Folder { get; }
 
-        public Core Mod { get; }
+        public Host Host { get; }
+
+        /// <summary>
+        /// Runs host commands and gives what they printed.
+        /// </summary>
+        public string Run(params string[] commands)
+        {
+            int start = Output.Length;
+            foreach (string command in commands) Host.Execute(command);
+            return Output.Substring(start);
+        }
 
         public string Output
         {
-            get { return output.ToString(); }
+            get { lock (console) return output.ToString(); }
         }
 
         public string ModPath(string relativePath)
@@ -57,9 +65,16 @@ namespace LabLocalizer.Tests
             return Path.Combine(Folder, "UserData", "LabLocalizer", relativePath);
         }
 
+        public void Write(string relativePath, string text)
+        {
+            string path = Path.Combine(Folder, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
         public void Dispose()
         {
-            Mod.OnDeinitializeMelon();
+            Host.Quit();
             new Harmony(typeof(Core).Assembly.FullName).UnpatchAll(typeof(Core).Assembly.FullName);
             Console.SetOut(previousOut);
             Environment.CurrentDirectory = previousDirectory;
