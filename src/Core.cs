@@ -71,6 +71,7 @@ namespace LabLocalizer
         private static MelonPreferences_Category _preferencesCategory;
         private static MelonPreferences_Entry<string> _lastUsedFontPathEntry;
         private static MelonPreferences_Entry<bool> _readOnlyModeEntry;
+        private static MelonPreferences_Entry<string> _updateManifestUrlEntry;
         private static readonly List<AssetBundle> LoadedFontBundles = new List<AssetBundle>();
         private static readonly List<BundleFontEntry> BundleFonts = new List<BundleFontEntry>();
         private static readonly HashSet<string> LoadedFontBundlePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -504,6 +505,7 @@ namespace LabLocalizer
                 _preferencesCategory = MelonPreferences.CreateCategory("LabLocalizer", "Lab Localizer");
                 _lastUsedFontPathEntry = _preferencesCategory.CreateEntry("LastUsedFontPath", savedFont, "Last Used Font File");
                 _readOnlyModeEntry = _preferencesCategory.CreateEntry("ReadOnly", savedReadOnly, "Read-Only");
+                _updateManifestUrlEntry = _preferencesCategory.CreateEntry("UpdateManifestUrl", LocalizationManifestDownloadUrl, "Update Manifest URL");
 
                 LastUsedFontPath = NormalizeFontSettingValue(_lastUsedFontPathEntry.Value);
 
@@ -1551,7 +1553,7 @@ namespace LabLocalizer
                 {
                     httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("LabLocalizer/1.0");
 
-                    using (HttpResponseMessage response = await httpClient.GetAsync(LocalizationManifestDownloadUrl))
+                    using (HttpResponseMessage response = await httpClient.GetAsync(_updateManifestUrlEntry.Value))
                     {
                         // A non-success HTTP status is not a network failure. The result has no
                         // release info, so the check ends silently.

@@ -10,7 +10,7 @@ namespace LabLocalizer.Tests
         [Fact]
         public void StartCreatesTheFoldersDefaultFilesMenuAndPatch()
         {
-            using TestGame game = new TestGame(g => g.Write("UserData/LabLocalizer/Translations/Menu.txt", "Play => 开始\n"));
+            using TestGame game = new TestGame(prepare: g => g.Write("UserData/LabLocalizer/Translations/Menu.txt", "Play => 开始\n"));
 
             Assert.True(Directory.Exists(game.ModPath("Font")));
             Assert.True(Directory.Exists(game.ModPath("FontBundles")));

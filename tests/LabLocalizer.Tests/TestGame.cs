@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using BoneLib;
 using BoneLib.BoneMenu;
@@ -28,10 +30,15 @@ namespace LabLocalizer.Tests
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter console;
 
-        public TestGame(Action<TestGame> prepare = null, bool android = false)
+        /// <summary>
+        /// preferences: lines of the mod's category in MelonPreferences.cfg; the update check goes
+        /// to a local port where nothing listens unless they name another manifest.
+        /// </summary>
+        public TestGame(string preferences = "", Action<TestGame> prepare = null, bool android = false)
         {
             Folder = Directory.CreateTempSubdirectory("lablocalizer-").FullName;
             Environment.CurrentDirectory = Folder;
+            Write("UserData/MelonPreferences.cfg", "[LabLocalizer]\nUpdateManifestUrl = \"" + ClosedPortUrl + "\"\n" + preferences + "\n");
             prepare?.Invoke(this);
             foreach (Type type in new[] { typeof(Core), typeof(MelonCoroutines), typeof(UnityEngine.Object), typeof(SceneManager), typeof(Hooking) })
                 ResetStatics(type);
@@ -40,6 +47,8 @@ namespace LabLocalizer.Tests
             Console.SetOut(console);
             Host = new Host(android);
         }
+
+        public static string ClosedPortUrl { get; } = "http://127.0.0.1:" + FreePort() + "/manifest.json";
 
         public string Folder { get; }
 
@@ -79,6 +88,15 @@ namespace LabLocalizer.Tests
             Console.SetOut(previousOut);
             Environment.CurrentDirectory = previousDirectory;
             Directory.Delete(Folder, true);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         // Puts every static field back as a new process has it: collections emptied, the rest
