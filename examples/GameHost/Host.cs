@@ -87,6 +87,8 @@ namespace GameHost
         public void Quit()
         {
             mod.OnDeinitializeMelon();
+            // MelonLoader saves the preferences when the game quits.
+            MelonPreferences.Save();
         }
 
         /// <summary>

@@ -48,6 +48,8 @@ namespace LabLocalizer.Tests
             Host = new Host(android);
         }
 
+        public const string Global = "UserData/LabLocalizer/Translations/Global/";
+
         public static string ClosedPortUrl { get; } = "http://127.0.0.1:" + FreePort() + "/manifest.json";
 
         public string Folder { get; }
@@ -72,6 +74,11 @@ namespace LabLocalizer.Tests
         public string ModPath(string relativePath)
         {
             return Path.Combine(Folder, "UserData", "LabLocalizer", relativePath);
+        }
+
+        public string Read(string relativePath)
+        {
+            return File.ReadAllText(Path.Combine(Folder, relativePath));
         }
 
         public void Write(string relativePath, string text)

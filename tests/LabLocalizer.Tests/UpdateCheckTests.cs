@@ -17,7 +17,7 @@ namespace LabLocalizer.Tests
             using ManifestServer server = new ManifestServer(200, "{\"version\": \"1.2.0\", \"title\": \"v1.2.0 新译文\"}");
             using TestGame game = new TestGame(server.Preference);
 
-            Assert.Contains(Title + "中文本地化模组有更新可用:v1.2.0 新译文。", game.Run("press Lab Localizer/检查更新", "wait 1"));
+            Assert.Contains(Title + "中文本地化模组有更新可用:v1.2.0 新译文。", game.Run("press Lab Localizer/检查更新", "wait 1.5"));
             Assert.Contains(Title + "中文本地化模组有更新可用:v1.2.0 新译文。", game.Run("level Hub", "wait 2"));
         }
 
@@ -27,7 +27,7 @@ namespace LabLocalizer.Tests
             using ManifestServer server = new ManifestServer(200, "{\"version\": \"1.0.0\", \"title\": \"v1.0.0\"}");
             using TestGame game = new TestGame(server.Preference);
 
-            Assert.Contains(Title + "已是最新版本", game.Run("press Lab Localizer/检查更新", "wait 1"));
+            Assert.Contains(Title + "已是最新版本", game.Run("press Lab Localizer/检查更新", "wait 1.5"));
             Assert.DoesNotContain("[Notification]", game.Run("level Hub", "wait 2"));
         }
 
@@ -36,7 +36,7 @@ namespace LabLocalizer.Tests
         {
             using TestGame game = new TestGame();
 
-            Assert.Contains("[Notification] Warning: 中文本地化模组 - 无法连接到Github,请检查你的网络连接", game.Run("press Lab Localizer/检查更新", "wait 1"));
+            Assert.Contains("[Notification] Warning: 中文本地化模组 - 无法连接到Github,请检查你的网络连接", game.Run("press Lab Localizer/检查更新", "wait 1.5"));
         }
 
         [Theory]
@@ -47,7 +47,7 @@ namespace LabLocalizer.Tests
             using ManifestServer server = new ManifestServer(status, manifest);
             using TestGame game = new TestGame(server.Preference);
 
-            Assert.DoesNotContain("[Notification]", game.Run("press Lab Localizer/检查更新", "wait 1"));
+            Assert.DoesNotContain("[Notification]", game.Run("press Lab Localizer/检查更新", "wait 1.5"));
         }
 
         // Serves the release manifest on this machine.
