@@ -8,37 +8,34 @@ namespace BoneLib.BoneMenu
 {
     public class Page
     {
-        public Page(string name, Color color)
+        public Page(string name)
         {
             Name = name;
-            Color = color;
         }
 
-        public static Page Root { get; } = new Page("Root", Color.white);
+        public static Page Root { get; } = new Page("Root");
 
         public string Name { get; }
-
-        public Color Color { get; }
 
         public List<Element> Elements { get; } = new List<Element>();
 
         public Page CreatePage(string name, Color color, int maxElements, bool createLink)
         {
-            Page page = new Page(name, color);
+            Page page = new Page(name);
             if (createLink) Elements.Add(new PageLinkElement(page));
             return page;
         }
 
         public FunctionElement CreateFunction(string name, Color color, Action callback)
         {
-            FunctionElement element = new FunctionElement(name, color, callback);
+            FunctionElement element = new FunctionElement(name, callback);
             Elements.Add(element);
             return element;
         }
 
         public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback)
         {
-            BoolElement element = new BoolElement(name, color, value, callback);
+            BoolElement element = new BoolElement(name, value, callback);
             Elements.Add(element);
             return element;
         }
@@ -51,15 +48,12 @@ namespace BoneLib.BoneMenu
 
     public abstract class Element
     {
-        protected Element(string name, Color color)
+        protected Element(string name)
         {
             Name = name;
-            Color = color;
         }
 
         public string Name { get; }
-
-        public Color Color { get; }
 
         public virtual void Press()
         {
@@ -68,7 +62,7 @@ namespace BoneLib.BoneMenu
 
     public class PageLinkElement : Element
     {
-        public PageLinkElement(Page page) : base(page.Name, page.Color)
+        public PageLinkElement(Page page) : base(page.Name)
         {
             Page = page;
         }
@@ -80,7 +74,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action callback;
 
-        public FunctionElement(string name, Color color, Action callback) : base(name, color)
+        public FunctionElement(string name, Action callback) : base(name)
         {
             this.callback = callback;
         }
@@ -95,7 +89,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<bool> callback;
 
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name)
         {
             Value = value;
             this.callback = callback;

@@ -23,7 +23,7 @@ namespace MelonLoader
             MelonPreferences_Category category = Categories.Find(c => c.Identifier == identifier);
             if (category != null) return category;
 
-            category = new MelonPreferences_Category(identifier, display_name);
+            category = new MelonPreferences_Category(identifier);
             Categories.Add(category);
             return category;
         }
@@ -104,15 +104,12 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         public string Identifier { get; }
-
-        public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name)
         {
@@ -120,7 +117,7 @@ namespace MelonLoader
             T value;
             if (!MelonPreferences.TryGetStored(Identifier, identifier, out value)) value = default_value;
 
-            MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Value = value };
+            MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = value };
             Entries.Add(entry);
             return entry;
         }
@@ -129,8 +126,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-
-        public string DisplayName { get; internal set; }
 
         internal abstract string Serialize();
     }

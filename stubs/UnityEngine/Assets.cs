@@ -58,9 +58,6 @@ namespace UnityEngine
         public void Unload(bool unloadAllLoadedObjects)
         {
             Destroy(this);
-            if (!unloadAllLoadedObjects) return;
-
-            foreach (Object asset in assets) Destroy(asset);
         }
     }
 
