@@ -1352,6 +1352,9 @@ namespace LabLocalizer
                 string original = current;
                 if (TryResolveOriginalFromTranslatedText(current, out string resolvedOriginal))
                     original = resolvedOriginal;
+                // A text the setter saw before this first scan keeps the original it saved there.
+                else if (OriginalTexts.TryGetValue(id, out string savedOriginal))
+                    original = GetCurrentDynamicOriginal(savedOriginal, current);
 
                 OriginalTexts[id] = original;
 
@@ -1364,6 +1367,10 @@ namespace LabLocalizer
                 {
                     textComponent.text = translated;
                     TranslatedObjectIDs.Add(id);
+                }
+                else if (original != current)
+                {
+                    textComponent.text = original;
                 }
 
                 ApplyFont(textComponent);

@@ -63,12 +63,16 @@ namespace LabLocalizer.Tests
         [Fact]
         public void SavedTranslationFileIsAppliedWithoutARestart()
         {
-            using TestGame game = new TestGame(Writable, g => g.Write(TestGame.Global + "UI.txt", "Play => Play\n"));
-            game.Run("text Canvas/Menu/Play = Play");
+            using TestGame game = new TestGame(Writable, g => g.Write(TestGame.Global + "UI.txt", "Play => 开始\nQuit => 退出\n"));
+            game.Run("text Canvas/Menu/Play = Play", "text Canvas/Menu/Quit = Quit");
 
-            game.Write(TestGame.Global + "UI.txt", "Play => 开始\n");
+            game.Write(TestGame.Global + "UI.txt", "Play => 开始游戏\n");
 
-            Assert.Contains("Canvas/Menu/Play = 开始 [", game.Run("wait 1", "show"));
+            string shown = game.Run("wait 1", "show");
+            Assert.Contains("Canvas/Menu/Play = 开始游戏 [", shown);
+            Assert.Contains("Canvas/Menu/Quit = Quit [", shown);
+            game.Run("wait 2.2");
+            Assert.Equal("Play => 开始游戏\nQuit => Quit\n", game.Read(TestGame.Global + "UI.txt").TrimStart('\uFEFF'));
         }
 
         [Fact]
