@@ -113,6 +113,8 @@ namespace GameHost
         // "PATH = TEXT": the TMP text at PATH, its objects created where missing.
         private static TMP_Text FindOrCreateText(string argument, out string text)
         {
+            // The command line is trimmed, so "PATH = " with an empty TEXT arrives as "PATH =".
+            if (argument.EndsWith(" =", StringComparison.Ordinal)) argument += " ";
             int separator = argument.IndexOf(" = ", StringComparison.Ordinal);
             string path = separator < 0 ? argument : argument.Substring(0, separator);
             text = separator < 0 ? "" : argument.Substring(separator + 3).Replace("\\n", "\n");
