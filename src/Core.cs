@@ -36,6 +36,7 @@ namespace LabLocalizer
         private static float exportFlushTimer = 0f;
         private static bool scanScheduled = false;
         private static bool reloadScheduled = false;
+        private static string changedTranslationFileName;
         private static readonly Regex TemplateTokenRegex = new Regex(@"\{\{(?<ARG>[A-Z])\}\}", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex InvisibleCharsRegex = new Regex(@"[\u200B\u200C\u200D\u200E\u200F\uFEFF]", RegexOptions.Compiled);
         private static readonly Regex JoinedServerRegex = new Regex(@"^(?<PLAYER>.+?)\s+joined\s+the\s+server\.?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -626,6 +627,9 @@ namespace LabLocalizer
                 exportFlushTimer = 0f;
                 FlushPendingExports();
             }
+
+            string changedFile = System.Threading.Interlocked.Exchange(ref changedTranslationFileName, null);
+            if (changedFile != null) ScheduleTranslationReload(changedFile);
         }
 
         public override void OnDeinitializeMelon()
@@ -663,8 +667,8 @@ namespace LabLocalizer
                 EnsureModFileStructure();
                 LoadFontBundles();
 
-                // Font choice order: the saved bundle font, then the first bundle font found, then
-                // the saved font file, then the first loadable font file by name. Choosing a
+                // Font choice order: the saved bundle font, then the saved font file, then the
+                // first bundle font found, then the first loadable font file by name. Choosing a
                 // fallback overwrites the saved setting.
                 BundleFontEntry lastBundleFont = FindBundleFont(NormalizeFontSettingValue(LastUsedFontPath));
                 if (lastBundleFont != null && lastBundleFont.FontAsset != null)
@@ -677,26 +681,10 @@ namespace LabLocalizer
                     return;
                 }
 
-                List<BundleFontEntry> bundleFonts = GetAvailableBundleFonts();
-                for (int i = 0; i < bundleFonts.Count; i++)
-                {
-                    BundleFontEntry bundleFont = bundleFonts[i];
-                    if (bundleFont == null || bundleFont.FontAsset == null) continue;
-
-                    CustomFont = bundleFont.FontAsset;
-                    CustomFontFromBundle = true;
-                    PrepareBundleFontForRuntime(CustomFont);
-                    LastUsedFontPath = bundleFont.SettingValue;
-                    SaveSettings();
-                    ApplyFontToAllTexts();
-                    MelonLogger.Msg("Loaded bundled TMP font: " + bundleFont.DisplayName);
-                    return;
-                }
-
                 string lastUsedFullPath = GetLastUsedFontFullPath();
 
                 // A saved file that exists but fails to load keeps the setting and falls through
-                // to the other font files.
+                // to the bundle fonts and the other font files.
                 if (!string.IsNullOrEmpty(lastUsedFullPath) && File.Exists(lastUsedFullPath))
                 {
                     TMP_FontAsset loadedFont;
@@ -714,6 +702,22 @@ namespace LabLocalizer
                     MelonLogger.Warning("Last used font file is missing, falling back to available fonts.");
                     LastUsedFontPath = "";
                     SaveSettings();
+                }
+
+                List<BundleFontEntry> bundleFonts = GetAvailableBundleFonts();
+                for (int i = 0; i < bundleFonts.Count; i++)
+                {
+                    BundleFontEntry bundleFont = bundleFonts[i];
+                    if (bundleFont == null || bundleFont.FontAsset == null) continue;
+
+                    CustomFont = bundleFont.FontAsset;
+                    CustomFontFromBundle = true;
+                    PrepareBundleFontForRuntime(CustomFont);
+                    LastUsedFontPath = bundleFont.SettingValue;
+                    SaveSettings();
+                    ApplyFontToAllTexts();
+                    MelonLogger.Msg("Loaded bundled TMP font: " + bundleFont.DisplayName);
+                    return;
                 }
 
                 List<string> fonts = GetAvailableFontFiles();
@@ -1214,7 +1218,9 @@ namespace LabLocalizer
                     return;
                 }
 
-                ScheduleTranslationReload(e != null ? e.Name : "unknown");
+                // Watcher events arrive on a worker thread. The reload is scheduled by OnUpdate, on
+                // the main thread.
+                changedTranslationFileName = e != null && e.Name != null ? e.Name : "unknown";
             }
             catch (Exception ex)
             {
@@ -2699,11 +2705,11 @@ namespace LabLocalizer
                         RememberTranslatedText(translated);
                         RememberTranslatedText(templatedOriginal);
                         // The template form of the original becomes its own translation key, so
-                        // later texts with different numbers match it. The first file to supply a
-                        // template key keeps it.
+                        // later texts with different numbers match it and fill in their own numbers.
+                        // The first file to supply a template key keeps it.
                         if (!string.IsNullOrWhiteSpace(templateKey) && !Translations.ContainsKey(templateKey))
                         {
-                            Translations.Add(templateKey, translated);
+                            Translations.Add(templateKey, templatedOriginal);
                             sourceFiles[templateKey] = file;
                         }
                         else
@@ -2838,9 +2844,9 @@ namespace LabLocalizer
                 _fontPage.RemoveAll();
                 _fontPage.CreateFunction("Refresh Font List", Color.white, RefreshFontMenu);
 
-                // Refreshing the menu reloads every bundle, so newly added bundle files show up
-                // without a restart.
-                ReloadFontBundles();
+                // Refreshing the menu loads the bundle files added since the last scan, so they show
+                // up without a restart. Bundles already loaded are kept, not loaded again.
+                ScanNewFontBundles();
                 List<BundleFontEntry> bundleFonts = GetAvailableBundleFonts();
                 List<string> fonts = GetAvailableFontFiles();
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace LabLocalizer.Tests
@@ -26,12 +27,14 @@ namespace LabLocalizer.Tests
         [Fact]
         public void SetTextIsTranslatedPlainAndThroughATemplate()
         {
-            using TestGame game = new TestGame(prepare: g => g.Write(TestGame.Global + "UI.txt", "Play => 开始\nScore {{A}} of {{B}} => {{B}} 局中得 {{A}} 分\n"));
+            using TestGame game = new TestGame(prepare: g => g.Write(TestGame.Global + "UI.txt", "Play => 开始\nScore {{A}} of {{B}} => {{B}} 局中得 {{A}} 分\nAmmo 30 => 弹药 30\n"));
 
-            string shown = game.Run("text Canvas/Play = Play", "text Canvas/Score = Score 5 of 9", "show");
+            string shown = game.Run("text Canvas/Play = Play", "text Canvas/Score = Score 5 of 9", "text Canvas/Ammo = Ammo 12", "show");
 
             Assert.Contains("Canvas/Play = 开始 [", shown);
             Assert.Contains("Canvas/Score = 9 局中得 5 分 [", shown);
+            // A line with concrete numbers is a template for the same text with other numbers.
+            Assert.Contains("Canvas/Ammo = 弹药 12 [", shown);
         }
 
         [Fact]
@@ -67,6 +70,9 @@ namespace LabLocalizer.Tests
             game.Run("text Canvas/Menu/Play = Play", "text Canvas/Menu/Quit = Quit");
 
             game.Write(TestGame.Global + "UI.txt", "Play => 开始游戏\n");
+            // The watcher's thread only hands the change on; the reload waits for a frame.
+            Thread.Sleep(500);
+            Assert.DoesNotContain("Translation file changed", game.Output);
 
             string shown = game.Run("wait 1", "show");
             Assert.Contains("Canvas/Menu/Play = 开始游戏 [", shown);
@@ -133,6 +139,9 @@ namespace LabLocalizer.Tests
             Assert.Contains("World/Sign = Hi [Alpha]", shown);
             Assert.Contains("LastUsedFontPath = \"Alpha.ttf\"", game.Read("UserData/MelonPreferences.cfg"));
             Assert.Contains("File: Alpha.ttf (Current)", game.Run("menu"));
+            // The next start keeps the saved file, bundle fonts or not.
+            Core.LoadFont();
+            Assert.Contains("Canvas/Title = Hello [Alpha]", game.Run("show"));
             Assert.Contains("Canvas/Title = Hello [Noto SDF]", game.Run("press Lab Localizer/Font Settings/AB: Noto SDF [fonts.ab]", "show"));
         }
 
