@@ -139,10 +139,10 @@ namespace LabLocalizer
 
                 if (IsIgnoredText(text)) return false;
 
-                string foundPart = NormalizeTemplateTokens(SanitizeText(NormalizeTextTemplate(text), true));
+                string templatedText = NormalizeTemplateTokens(SanitizeText(NormalizeTextTemplate(text), true));
                 // If the template form of the text is itself a known translated text, the text is
                 // a translation on screen and is not exported.
-                if (ReverseTranslations.ContainsKey(foundPart)) return false;
+                if (ReverseTranslations.ContainsKey(templatedText)) return false;
 
                 if (IsTranslationOfOtherText(text)) return false;
 
@@ -1331,10 +1331,10 @@ namespace LabLocalizer
 
                 current = SanitizeText(current, true);
 
-                string foundPart = EscapeTranslationFileValue(SanitizeText(NormalizeTextTemplate(current), true));
+                string exportKey = EscapeTranslationFileValue(SanitizeText(NormalizeTextTemplate(current), true));
                 // A text already in a translation file is not exported again, but it is still
                 // resolved, recorded and translated.
-                if (ExportedTexts.Contains(foundPart))
+                if (ExportedTexts.Contains(exportKey))
                 {
                     string existingOriginal = current;
                     // The component may already show a translation, for example after a
@@ -2338,7 +2338,7 @@ namespace LabLocalizer
                 // The scan runs across digits and separators, but end only moves on a digit.
                 // Trailing separators stay in the text: "HP 100/200." becomes "HP {{A}}." with the
                 // value "100/200".
-                for (int j = i; j < text.Length && IsTemplateNumberOrControl(text[j]); j++)
+                for (int j = i; j < text.Length && IsTemplateNumberOrSeparator(text[j]); j++)
                 {
                     if (IsTemplateNumber(text[j])) end = j;
                 }
@@ -2355,7 +2355,7 @@ namespace LabLocalizer
             return result.ToString();
         }
 
-        private static bool IsTemplateNumberOrControl(char c)
+        private static bool IsTemplateNumberOrSeparator(char c)
         {
             // The range '*' to ':' covers * + , - . / the ASCII digits and ':', plus the fullwidth
             // digits. Separators such as "12:30", "1,000", "1.5" or "100/200" therefore stay
@@ -2700,16 +2700,16 @@ namespace LabLocalizer
 
                         // This is the template form of the translated side. It is registered as a
                         // reverse key for templateKey, the template form of the original.
-                        string templatedOriginal = NormalizeTemplateTokens(SanitizeText(NormalizeTextTemplate(translated), true));
+                        string templatedTranslation = NormalizeTemplateTokens(SanitizeText(NormalizeTextTemplate(translated), true));
                         string templateKey = NormalizeTemplateTokens(SanitizeText(NormalizeTextTemplate(original), true));
                         RememberTranslatedText(translated);
-                        RememberTranslatedText(templatedOriginal);
+                        RememberTranslatedText(templatedTranslation);
                         // The template form of the original becomes its own translation key, so
                         // later texts with different numbers match it and fill in their own numbers.
                         // The first file to supply a template key keeps it.
                         if (!string.IsNullOrWhiteSpace(templateKey) && !Translations.ContainsKey(templateKey))
                         {
-                            Translations.Add(templateKey, templatedOriginal);
+                            Translations.Add(templateKey, templatedTranslation);
                             sourceFiles[templateKey] = file;
                         }
                         else
@@ -2733,8 +2733,8 @@ namespace LabLocalizer
 
                         // Only when templating changed the translated text, so plain translations
                         // are not registered twice under the same key.
-                        if (templatedOriginal != translated && !string.IsNullOrWhiteSpace(templatedOriginal))
-                            RegisterReverseTranslation(templatedOriginal, templateKey);
+                        if (templatedTranslation != translated && !string.IsNullOrWhiteSpace(templatedTranslation))
+                            RegisterReverseTranslation(templatedTranslation, templateKey);
                     }
                 }
 
