@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using BoneLib;
 using BoneLib.BoneMenu;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace LabLocalizer
 {
@@ -217,8 +216,7 @@ namespace LabLocalizer
         {
             try
             {
-                Scene scene = textComponent.gameObject.scene;
-                string sceneName = scene.name;
+                string sceneName = textComponent.gameObject.scene.name;
 
                 if (sceneName == "DontDestroyOnLoad") return true;
 
@@ -318,8 +316,7 @@ namespace LabLocalizer
 
             for (Transform current = transform; current != null; current = current.parent)
             {
-                string objName = current.name;
-                if (LooksLikeHeadTitlesName(objName))
+                if (LooksLikeHeadTitlesName(current.name))
                     return true;
             }
 
@@ -591,13 +588,12 @@ namespace LabLocalizer
 
             try
             {
-                var harmony = HarmonyInstance;
                 // Only the text setter is patched. Components whose text never goes through it are
                 // picked up by the scheduled scans.
                 MethodInfo targetMethod = AccessTools.Method(typeof(TMP_Text), "set_text");
                 if (targetMethod != null)
                 {
-                    harmony.Patch(targetMethod,
+                    HarmonyInstance.Patch(targetMethod,
                         new HarmonyLib.HarmonyMethod(typeof(TMP_set_text_Patch), "Prefix"));
                     MelonLogger.Msg("Patched TMP_Text.set_text");
                 }
@@ -2198,8 +2194,7 @@ namespace LabLocalizer
 
         public static string NormalizeTextTemplate(string text)
         {
-            List<string> values;
-            return NormalizeTextTemplate(text, out values);
+            return NormalizeTextTemplate(text, out _);
         }
 
         public static string NormalizeTextTemplate(string text, out List<string> values)
@@ -2651,10 +2646,9 @@ namespace LabLocalizer
                         string line = SanitizeText(rawLine);
                         if (string.IsNullOrWhiteSpace(line)) continue;
 
-                        string commentProbe = line.TrimStart();
                         // Only a '#' at the start of the line, after leading whitespace, marks a
                         // comment. A '#' inside a value is kept.
-                        if (commentProbe.StartsWith("#")) continue;
+                        if (line.TrimStart().StartsWith("#")) continue;
 
                         int separatorIndex = FindTranslationSeparator(line);
                         // Lines with no " => " are skipped entirely and do not count as exported.
@@ -2886,7 +2880,6 @@ namespace LabLocalizer
 
             foreach (string font in fonts)
             {
-                string capturedPath = font;
                 string fileName = Path.GetFileName(font);
                 string displayName = "File: " + fileName;
 
@@ -2895,7 +2888,7 @@ namespace LabLocalizer
 
                 _fontPage.CreateFunction(displayName, Color.white, () =>
                 {
-                    SelectPcFont(capturedPath);
+                    SelectPcFont(font);
                 });
             }
         }

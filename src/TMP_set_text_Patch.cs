@@ -53,7 +53,7 @@ namespace LabLocalizer
                 // Text that reverse-resolves to a known original is already a translation; it must
                 // not overwrite OriginalTexts or be exported as new source text.
                 bool isReverseLookupAlreadyTranslated = !string.IsNullOrWhiteSpace(value) &&
-                    Core.TryResolveOriginalFromTranslatedText(value!.Trim(), out string? reverseOriginal);
+                    Core.TryResolveOriginalFromTranslatedText(value!.Trim(), out _);
 
                 // Save original
                 if (!string.IsNullOrWhiteSpace(value) && !isReverseLookupAlreadyTranslated)
