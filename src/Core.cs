@@ -607,7 +607,7 @@ namespace LabLocalizer
                 MelonLogger.Error("Failed to patch: " + ex.Message);
             }
 
-            LoggerInstance.Msg("LabLocalizer Initialized. Version: 1.0.0");
+            LoggerInstance.Msg("LabLocalizer Initialized. Version: " + ModVersion);
             // The first scan normally follows a level load. On Android a scan is also started
             // right away.
             if (ForceReadOnlyMode) SchedulePostLevelScan();
